@@ -118,7 +118,7 @@ namespace ModularDeploymentValidator
                         Directory.CreateDirectory(destFolder);
 
                         // Copy cab file to target folder, Source: http://stackoverflow.com/questions/11683054/uncompress-a-cab-file-in-a-zip-file-using-net
-                        Shell shl = (Shell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("13709620-C279-11CE-A49E-444553540000")));
+                        Shell shl = new Shell(); // the Shell coclass, CLSID 13709620-C279-11CE-A49E-444553540000
                         Folder source = shl.NameSpace(cabFile);
                         Folder target = shl.NameSpace(destFolder);
                         // 0x414 combines the Shell CopyHere flags for no progress dialog, "yes to
