@@ -35,12 +35,12 @@ namespace ModularDeploymentValidator
                     }
                 }
 
-                Console.WriteLine($"PowerFeatureSupported: {HardwareValidator.IsPowerFeatureSupported()}");
-                Console.WriteLine($"NetworkFeatureSupported: {HardwareValidator.IsNetworkFeatureSupported()}");
-                Console.WriteLine($"PresenceDetectionFeatureSupported: {HardwareValidator.IsPresenceDetectionFeatureSupported()}");
-                Console.WriteLine($"CollaborationTouchPadSupported: {HardwareValidator.IsCollaborationTouchPadSupported()}");
-                Console.WriteLine($"AudioSupported: {HardwareValidator.IsAudioSupported()}");
-                Console.WriteLine($"AnalyticsFeatureSupported: {HardwareValidator.IsAnalyticsFeatureSupported()}");
+                Console.WriteLine($"Power: {HardwareValidator.IsPowerFeatureSupported()}");
+                Console.WriteLine($"Network: {HardwareValidator.IsNetworkFeatureSupported()}");
+                Console.WriteLine($"PresenceDetection: {HardwareValidator.IsPresenceDetectionFeatureSupported()}");
+                Console.WriteLine($"CollaborationTouchPad: {HardwareValidator.IsCollaborationTouchPadSupported()}");
+                Console.WriteLine($"Audio: {HardwareValidator.IsAudioSupported()}");
+                Console.WriteLine($"Analytics: {HardwareValidator.IsAnalyticsFeatureSupported()}");
                 return 0;
             }
             catch (Exception ex)
