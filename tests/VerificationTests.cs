@@ -10,11 +10,11 @@ using Xunit;
 namespace ModularDeploymentValidator.Tests
 {
     [Collection(nameof(Fixture))]
-    public class SignatureTests
+    public class VerificationTests
     {
         private readonly Fixture _Fixture;
 
-        public SignatureTests(Fixture fixture)
+        public VerificationTests(Fixture fixture)
         {
             _Fixture = fixture;
         }
@@ -39,11 +39,11 @@ namespace ModularDeploymentValidator.Tests
             Assert.Equal(new[] { "torritix", "other" }, signers.Select(s => s.Certificate.GetNameInfo(X509NameType.SimpleName, false)));
         }
 
-        private string SignedDll(bool sign = true)
+        private string Dll(bool signed = true)
         {
             string file = Path.Combine(_Fixture.Folder, Path.GetRandomFileName() + ".dll");
             File.Copy(Path.Combine(Fixture.BinFolder, "ModularDeploymentValidator.Stubs.dll"), file);
-            return sign ? Fixture.Sign(file, _Fixture.Torritix) : file;
+            return signed ? Fixture.Sign(file, _Fixture.Torritix) : file;
         }
 
         private static bool CanWrite(string file)
@@ -62,7 +62,7 @@ namespace ModularDeploymentValidator.Tests
         [Fact]
         public void DllReferenceLocksASignedDllUntilDisposed()
         {
-            string file = SignedDll();
+            string file = Dll();
             using (new UnmanagedDllReference(file))
             {
                 Thread.Sleep(500);
@@ -71,7 +71,7 @@ namespace ModularDeploymentValidator.Tests
 
             Assert.True(CanWrite(file));
 
-            string unsigned = SignedDll(false);
+            string unsigned = Dll(false);
             Assert.Throws<AuthenticationException>(() => new UnmanagedDllReference(unsigned));
             Assert.True(CanWrite(unsigned));
         }
@@ -79,17 +79,17 @@ namespace ModularDeploymentValidator.Tests
         [Fact]
         public void DllReferenceReleasesItsLockWhenAnotherHandleIsOpen()
         {
-            string file = SignedDll();
-            using FileStream other = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            string file = Dll();
+            using FileStream other = File.OpenRead(file);
             using UnmanagedDllReference reference = new UnmanagedDllReference(file);
 
-            Assert.True(SpinWait.SpinUntil(() => CanWrite(file), 10000));
+            Assert.True(SpinWait.SpinUntil(() => Process.GetCurrentProcess().EnumerateFileHandles().Count(h => h.FileInfo?.FullName == file) == 1, 10000));
         }
 
         [Fact]
         public void ProcessFileHandlesAreTheProcessOwn()
         {
-            string file = SignedDll(false);
+            string file = Dll(false);
             using FileStream stream = File.OpenRead(file);
             using Process child = Process.Start(new ProcessStartInfo("sh", $"-c 'exec 3<{file}; sleep 5'") { UseShellExecute = false });
             Thread.Sleep(300);
