@@ -123,13 +123,11 @@ namespace Torritix.Asimov.Logger.Appender
         /// <summary>The number of files kept, the current one included.</summary>
         public int MaxFileCount
         {
-            get => MaxSizeRollBackups + 1;
             set => MaxSizeRollBackups = value - 1;
         }
 
         public new SizeUnit MaxFileSize
         {
-            get => (SizeUnit)base.MaxFileSize;
             set => base.MaxFileSize = value.Bytes;
         }
 
