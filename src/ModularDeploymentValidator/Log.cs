@@ -48,10 +48,8 @@ namespace ModularDeploymentValidator
                 return string.Empty;
             }
 
-            // Path.GetTempFileName creates an empty file in the temp folder on every call, and the
-            // whole name including the folder has "tmp" removed, so a temp path containing "tmp"
-            // loses those letters too. Only the resulting name part is kept, as a unique suffix.
-            string t = Path.GetFileNameWithoutExtension(Path.GetTempFileName().Replace("tmp", ""));
+            // A random name, with no file created for it, gives the unique suffix.
+            string t = Path.GetFileNameWithoutExtension(Path.GetRandomFileName());
             // Example: a run at 2:30:05 PM gives a name like
             // ModularDeploymentValidator_<yyyyMMddHHmmss>_<suffix>.log, with the timestamp as 14
             // digits.

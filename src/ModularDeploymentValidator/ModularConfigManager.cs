@@ -379,9 +379,9 @@ namespace ModularDeploymentValidator
             {
                 // The first layer's group list is copied while its Group objects are shared, so
                 // later merges modify the first layer's groups through target.
-                target.Groups = new List<Group>(source.Groups);
+                target.Groups = source.Groups == null ? null : new List<Group>(source.Groups);
             }
-            else
+            else if (source.Groups != null)
             {
                 foreach (Group group in source.Groups)
                 {
@@ -405,7 +405,7 @@ namespace ModularDeploymentValidator
                         // list.
                         targetGroup.Properties = group.Properties == null ? null : new List<Property>(group.Properties);
                     }
-                    else
+                    else if (group.Properties != null)
                     {
                         foreach (Property property in group.Properties)
                         {

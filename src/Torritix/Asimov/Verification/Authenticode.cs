@@ -165,10 +165,9 @@ namespace Torritix.Asimov.Verification
 
                         // Get the timestamp
                         DateTime timestamp;
-                        // When no timestamp is present, the verify time equals the system time.
-                        // Both halves must differ to count as a timestamp, so a value matching in
-                        // either half is treated as absent.
-                        if (signerProviderSigner.sftVerifyAsOf.dwHighDateTime != providerData.sftSystemTime.dwHighDateTime &&
+                        // When no timestamp is present, the verify time equals the system time,
+                        // so a value that differs in either half is a timestamp.
+                        if (signerProviderSigner.sftVerifyAsOf.dwHighDateTime != providerData.sftSystemTime.dwHighDateTime ||
                             signerProviderSigner.sftVerifyAsOf.dwLowDateTime != providerData.sftSystemTime.dwLowDateTime)
                         {
                             // Combines the two 32-bit halves into one 64-bit FILETIME; the low

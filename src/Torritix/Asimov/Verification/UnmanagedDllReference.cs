@@ -34,9 +34,10 @@ namespace Torritix.Asimov.Verification
                 throw new AuthenticationException("No valid signature found for \"" + path + "\"");
             }
 
-            // The timer starts at once and then fires every minute, passing the file's info as
-            // state so the callback needs no stored path.
-            _HandlePollingTimer = new Timer(CheckHandles, new FileInfo(path), START_NOW, ONE_MINUTE);
+            // The timer is started only once the field is set, at once and then every minute,
+            // passing the file's info as state so the callback needs no stored path.
+            _HandlePollingTimer = new Timer(CheckHandles, new FileInfo(path), Timeout.Infinite, ONE_MINUTE);
+            _HandlePollingTimer.Change(START_NOW, ONE_MINUTE);
         }
 
         private readonly Timer _HandlePollingTimer;
