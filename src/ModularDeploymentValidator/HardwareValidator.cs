@@ -50,7 +50,7 @@ namespace ModularDeploymentValidator
 
         /// <summary>
         /// Product identifier that exempts AMD systems from the network check below; compared
-        /// case-insensitively with ModularConfigManager._ProductId.
+        /// case-insensitively with ModularConfigManager.ProductId.
         /// </summary>
         private static readonly string _MyTorritixProductId = "Titan";
 
@@ -69,7 +69,7 @@ namespace ModularDeploymentValidator
         /// </summary>
         public static bool IsNetworkFeatureSupported()
         {
-            if (SystemInfo.ProcessorIdentifierType == ProcessorIdentifierType.AMD64 && !string.Equals(ModularConfigManager._ProductId, _MyTorritixProductId, StringComparison.OrdinalIgnoreCase))
+            if (SystemInfo.ProcessorIdentifierType == ProcessorIdentifierType.AMD64 && !string.Equals(ModularConfigManager.ProductId, _MyTorritixProductId, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }

@@ -37,7 +37,7 @@ namespace ModularDeploymentValidator
         private static readonly string _ConfigPath = Path.Combine(_RootFolder, CAB_FILE_NAME);
         private static readonly string _TempConfigFolderPath = Path.Combine(_RootFolder, TEMP_CONFIG_FOLDER);
 
-        public static string _ProductId { get; private set; }
+        public static string ProductId { get; private set; }
 
         public static SystemModel Model
         {
@@ -172,8 +172,8 @@ namespace ModularDeploymentValidator
                     throw new Exception("LoadAppConfig: Failed to load IndexConfig.xml");
                 }
 
-                _ProductId = indexConfig.ProductId;
-                _Logger.Info($"LoadDefaultConfig: ProductId = {_ProductId}");
+                ProductId = indexConfig.ProductId;
+                _Logger.Info($"LoadDefaultConfig: ProductId = {ProductId}");
 
                 AppConfig versionConfig = LoadVersionConfig(indexConfig);
                 if (versionConfig == null)

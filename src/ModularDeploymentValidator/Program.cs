@@ -22,7 +22,7 @@ namespace ModularDeploymentValidator
                 Log.Configure<Program>();
                 ModularConfigManager.LoadAppConfig(out AppConfig config);
 
-                Console.WriteLine($"ProductId: {ModularConfigManager._ProductId}");
+                Console.WriteLine($"ProductId: {ModularConfigManager.ProductId}");
                 Console.WriteLine($"Model: {ModularConfigManager.Model}");
                 foreach (Group group in config.Groups ?? Enumerable.Empty<Group>())
                 {
