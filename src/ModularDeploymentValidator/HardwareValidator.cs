@@ -120,11 +120,11 @@ namespace ModularDeploymentValidator
         {
             // Any model name containing "Rugged" in any casing qualifies, even if its family is
             // not one of those listed.
-            bool hostDetected = SystemInfo.Model.IndexOf("Rugged", StringComparison.OrdinalIgnoreCase) >= 0;
+            bool isRuggedModel = SystemInfo.Model.IndexOf("Rugged", StringComparison.OrdinalIgnoreCase) >= 0;
             return ModularConfigManager.Model == SystemModel.Precision ||
                 ModularConfigManager.Model == SystemModel.TorritixProMaxDesktops ||
                 ModularConfigManager.Model == SystemModel.TorritixProMaxLaptops ||
-                ModularConfigManager.Model == SystemModel.TorritixProRuggedLaptops || hostDetected;
+                ModularConfigManager.Model == SystemModel.TorritixProRuggedLaptops || isRuggedModel;
         }
     }
 }

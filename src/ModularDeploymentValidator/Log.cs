@@ -49,11 +49,11 @@ namespace ModularDeploymentValidator
             }
 
             // A random name, with no file created for it, gives the unique suffix.
-            string t = Path.GetFileNameWithoutExtension(Path.GetRandomFileName());
+            string suffix = Path.GetFileNameWithoutExtension(Path.GetRandomFileName());
             // Example: a run at 2:30:05 PM gives a name like
             // ModularDeploymentValidator_<yyyyMMddHHmmss>_<suffix>.log, with the timestamp as 14
             // digits.
-            string logFileName = Path.Combine(logPathName, "ModularDeploymentValidator_" + DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + t + ".log");
+            string logFileName = Path.Combine(logPathName, "ModularDeploymentValidator_" + DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + suffix + ".log");
             // An existing file is never reused, because its access rules could differ from the
             // ones set below.
             if (File.Exists(logFileName))

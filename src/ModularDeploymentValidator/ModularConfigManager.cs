@@ -186,14 +186,14 @@ namespace ModularDeploymentValidator
                 // that did load.
                 AppConfig defaultConfig = LoadDefaultConfig(versionConfig);
                 AppConfig lobConfig = LoadLobConfig(versionConfig);
-                AppConfig platFormConfig = LoadPlatformConfig(versionConfig);
+                AppConfig platformConfig = LoadPlatformConfig(versionConfig);
 
                 // Order matters: each later merge overwrites matching groups and properties, so
                 // platform settings beat product-line settings, which beat the defaults. A null
                 // layer is skipped by MergeConfigs.
                 MergeConfigs(config, defaultConfig);
                 MergeConfigs(config, lobConfig);
-                MergeConfigs(config, platFormConfig);
+                MergeConfigs(config, platformConfig);
             }
             catch (Exception ex)
             {
@@ -327,7 +327,7 @@ namespace ModularDeploymentValidator
 
         private static AppConfig LoadPlatformConfig(AppConfig versionConfig)
         {
-            AppConfig platFormConfig = null;
+            AppConfig platformConfig = null;
 
             try
             {
@@ -349,14 +349,14 @@ namespace ModularDeploymentValidator
                 }
 
                 FileInfo configPath = new FileInfo(Path.Combine(_TempConfigFolderPath, platformName + CONFIG_EXTENSION));
-                platFormConfig = DeserializeFromFile<AppConfig>(configPath);
+                platformConfig = DeserializeFromFile<AppConfig>(configPath);
             }
             catch (Exception ex)
             {
                 _Logger.Error("LoadPlatformConfig: Failed to get Platform Config. " + ex.Message);
             }
 
-            return platFormConfig;
+            return platformConfig;
         }
 
         /// <summary>
@@ -539,19 +539,19 @@ namespace ModularDeploymentValidator
                     // When the token does not match, the whole model string is searched for any
                     // SystemModel name, ignoring case, and the first name in enum declaration
                     // order wins.
-                    SystemModel getModel = SystemModel.Unknown;
+                    SystemModel model = SystemModel.Unknown;
                     string[] modelNames = Enum.GetNames(typeof(SystemModel));
 
                     foreach(string modelName in modelNames)
                     {
                         if(modelId.ToUpper().Contains(modelName.ToUpper()))
                         {
-                            Enum.TryParse(modelName, true, out getModel);
+                            Enum.TryParse(modelName, true, out model);
                             break;
                         }
                     }
 
-                    return getModel;
+                    return model;
                 }
             }
             catch (Exception ex)
