@@ -143,11 +143,8 @@ namespace ModularDeploymentValidator
         private static readonly Func<Torritix.Asimov.Logger.LoggingEvent, string> _ProvidedExceptionsPattern = @event =>
         {
             string timestampStr = string.Format("{0:yyyy-MM-dd HH:mm:ss}", @event.Timestamp);
-            Torritix.Asimov.Logger.LogLevel level = @event.Level;
-            string loggerName = @event.LoggerName;
-            string message = @event.Message;
 
-            return string.Format("[{0}] {{{1} @ {2}}} {3}", timestampStr, level, loggerName, message);
+            return string.Format("[{0}] {{{1} @ {2}}} {3}", timestampStr, @event.Level, @event.LoggerName, @event.Message);
         };
     }
 }
